@@ -1,0 +1,153 @@
+using System;
+using System.Net;
+using System.ComponentModel;
+using System.Windows.Forms;
+using System.IO;
+using BeltaNia;
+using Ionic.Zip;
+
+namespace BeltaNia
+{
+    class uUpdater
+    {
+        static string remoteUri = "http://updates.example/Software/xlsDoorsnedeControles/_Updater/";
+        static string myStringWebResource;
+        static string updateCheckerFileName = @"sources.txt";
+        static string updatePath = uGeneral.getdllpath() + @"Updates\";
+        static string updateCheckerFile = updatePath + updateCheckerFileName;
+        static string updateCheckerPrevName = @"sourcesprev.txt";
+        public static string updateCheckerPrevFile = updatePath + updateCheckerPrevName;
+        static string downloadedSourcesFileName = @"sources.zip";
+        static string downloadedSourcesFile = updatePath + downloadedSourcesFileName;
+        static ufmUpdated up = null;
+
+        public static DateTime updatedOn(string filename)
+        {
+            if (File.Exists(filename))
+            {
+                return DateTime.Parse(System.IO.File.ReadAllLines(filename)[0]);
+            }
+            else
+                return DateTime.MinValue;
+        }
+
+        public static void performUpdate()
+        {
+            var dt = updatedOn(updateCheckerPrevFile);
+            
+            if (dt >= DateTime.Today.Date) // daily we only perform 1 check
+            {
+                return;
+            }
+            else
+            {
+                up = new ufmUpdated();
+
+                WebClient wc = new WebClient();
+                wc.Proxy = WebRequest.GetSystemWebProxy();
+                wc.Proxy.Credentials = CredentialCache.DefaultCredentials;
+                Directory.CreateDirectory(updatePath);
+
+                myStringWebResource = remoteUri + updateCheckerFileName;
+
+                wc.DownloadFileAsync(
+                                // Param1 = Link of file
+                                new System.Uri(myStringWebResource),
+                                // Param2 = Path to save
+                                updateCheckerFile
+                            );
+
+                wc.DownloadFileCompleted += new AsyncCompletedEventHandler(wc_DownloadUpdateFileCompleted);
+
+            }
+
+        }
+
+        public static void wc_DownloadUpdateFileCompleted(
+            object sender, AsyncCompletedEventArgs e)
+        {
+            if (File.Exists(updateCheckerFile))
+            {
+                if (updatedOn(updateCheckerFile) > updatedOn(updateCheckerPrevFile))
+                {
+                    downloadLatestSources();
+                }
+            }
+        }
+
+        public static void downloadLatestSources()
+        {
+
+            string myStringWebResource = remoteUri + downloadedSourcesFileName;
+
+            WebClient wc = new WebClient();
+            Directory.CreateDirectory(updatePath);
+            try { File.Delete(downloadedSourcesFile); }
+            catch { }
+
+            wc.DownloadFileAsync(
+                            // Param1 = Link of file
+                            new System.Uri(myStringWebResource),
+                            // Param2 = Path to save
+                            downloadedSourcesFile
+                        );
+
+            wc.DownloadFileCompleted += new AsyncCompletedEventHandler(wc_DownloadUpdateSourcesCompleted);
+        }
+
+        public static void wc_DownloadUpdateSourcesCompleted(Object sender, AsyncCompletedEventArgs e)
+        {
+            if (File.Exists(downloadedSourcesFile))
+            {
+                String ZipToUnpack = downloadedSourcesFile;
+                String x = "Extracted sources";
+                try
+                {
+                    if (Directory.Exists(updatePath + x))
+                    {
+                        Directory.Delete(updatePath + x, true);
+                    }
+
+                    // extract new files
+                    using (ZipFile zip1 = ZipFile.Read(ZipToUnpack))
+                    {
+                        foreach (ZipEntry e1 in zip1)
+                        {
+                            e1.Extract(updatePath + x, ExtractExistingFileAction.OverwriteSilently);
+                        }
+                    }
+
+
+
+                    if (Directory.Exists(uGeneral.getdllpath() + "Bin") && Directory.Exists(updatePath + x + @"\Bin"))
+                    {
+                        Directory.Delete(uGeneral.getdllpath() + "Bin", true);
+                    }
+
+                    if (Directory.Exists(uGeneral.getdllpath() + "Sheets") && Directory.Exists(updatePath + x + @"\Sheets"))
+                    {
+                        Directory.Delete(uGeneral.getdllpath() + "Sheets", true);
+                    }
+                    
+                    // move new files to Bin and Sheets folder
+                    Directory.Move(updatePath + x + @"\Bin", uGeneral.getdllpath() + "Bin");
+                    Directory.Move(updatePath + x + @"\Sheets", uGeneral.getdllpath() + "Sheets");
+
+                    File.Delete(updateCheckerPrevFile);
+                    File.Move(updateCheckerFile, updateCheckerPrevFile);
+
+
+                    up.DisplayHtml(File.ReadAllText(updateCheckerPrevFile));
+                    up.ShowDialog();
+                }
+                catch (Exception Ex)
+                {
+                    up.DisplayHtml(@"De Dakosheets update is helaas mislukt. Start Excel opnieuw op om dit nogmaals te proberen.<br><img src=""http://www.google.com/images/errors/robot.png"" height=""70%""/><br><hr>" + Ex.Message);
+                    up.ShowDialog();
+                }
+            }
+
+        }
+
+    }
+}

@@ -1,0 +1,97 @@
+using System;
+
+namespace uStringUtils.Units
+{
+    public class uStringUtils
+    {
+        public uStringUtils()
+        {
+        }
+
+        public static int suPosSubstr(string subString, string S)
+        {
+            int suPosSubstrRet = S.ToLower().IndexOf(subString.ToLower());
+            return suPosSubstrRet;
+        }
+
+        public static string suSameLeftText(string text1, string text2)
+        {
+            string Result;
+            int counter = 0;
+
+            Result = "";
+            text1 = text1.ToLower();
+            text2 = text2.ToLower();
+            int minLen = Math.Min(text1.Length, text2.Length);
+            while (counter < minLen && text1[counter] == text2[counter])
+            {
+                Result = Result + text1[counter];
+                counter++;
+            }
+            return Result;
+        }
+
+        public static string upperCaseFirstLetter(string aText)
+        {
+            string Result;
+            if (aText == "")
+            {
+                Result = "";
+                return Result;
+            }
+            else
+            {
+                Result = (aText.Substring(0,1).ToUpper() + aText.Substring(1));
+                return Result;
+            }
+        }
+
+        public static string removeDoublePreceedingAndTrailingSpaces(string aText)
+        {
+            string Result;
+            if (aText == "")
+            {
+                Result = "";
+                return Result;
+            }
+            else
+            {
+                Result = aText.Replace("  ", " ");
+                if (Result.Substring(0,1) == " ")
+                {
+                    Result = Result.Substring(1);
+                }
+                if (Result != "" && Result.Substring(Result.Length-1) == " ")
+                {
+                    Result = Result.Substring(0, Result.Length-1);
+                }
+                return Result;
+            }
+        }
+
+        public static string removeQuotesPreceedingAndTrainling(string aText)
+        {
+            string Result;
+            if (aText == "")
+            {
+                Result = "";
+                return Result;
+            }
+            else
+            {
+                Result = aText;
+                if (Result.Substring(0,1) == @"\")
+                {
+                    Result = Result.Substring(1);
+                }
+                if (Result != "" && Result.Substring(Result.Length - 1) == @"\")
+                {
+                    Result = Result.Substring(0, Result.Length - 1);
+                }
+                return Result;
+            }
+        }
+
+
+    }
+}
