@@ -130,7 +130,7 @@ public class uCalculation
     public static bool performCalculation(Workbook aWorkbook, bool onlyRefresh)
     {
         //Prevent this from running for the GarteniaDev path
-        if (aWorkbook.Path.ToLower().IndexOf(uGeneral.getGarteniaDevPath().ToLower()) > 0)
+        if (aWorkbook.Path.ToLower().IndexOf(uGeneral.getGarteniaDevPath().ToLower()) > -1)
         {
             MessageBox.Show("Je kunt niet een original laten rekenen!");
             return false;
@@ -330,9 +330,7 @@ public class uCalculation
                 {
                     usernameRange = anExcelSheet.get_Range("B3");
                 }
-                // IndexOf(...) > 0 matches "kies naam" only when it is not at the very start of
-                // the text.
-                if ((usernameRange.Text.ToString() == "") || (usernameRange.Text.ToString().ToLower().IndexOf("kies naam") > 0))
+                if ((usernameRange.Text.ToString() == "") || (usernameRange.Text.ToString().ToLower().IndexOf("kies naam") > -1))
                 {
                     string aUsername = uRegistry.getRegistryData("Software\\GARTENIASoftware\\Settings", "YourName", "");
                     if (aUsername == "")
@@ -486,7 +484,7 @@ public class uCalculation
                         // would be read as a substitution.
                         aFormulaCode = System.Text.RegularExpressions.Regex.Replace(aFormulaCode, "GarteniaExcelFormulasAddin.GarteniaExcelFormulasAddinClass.", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                         aFormulaCode = System.Text.RegularExpressions.Regex.Replace(aFormulaCode, "C:\\\\Program Files\\\\GarteniaSoftware\\\\", myServerfolder, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-                        aFormulaCode = System.Text.RegularExpressions.Regex.Replace(aFormulaCode, "C:\\\\Program Files (x86)\\\\GarteniaSoftware\\\\", myServerfolder, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        aFormulaCode = System.Text.RegularExpressions.Regex.Replace(aFormulaCode, "C:\\\\Program Files \\(x86\\)\\\\GarteniaSoftware\\\\", myServerfolder, System.Text.RegularExpressions.RegexOptions.IgnoreCase);
                         // One bad formula ends the whole restore with false. Cells written before
                         // it keep their formulas, and the finally block still recalculates.
                         anExcelSheet.get_Range(aFormulaCell).Formula = aFormulaCode;
@@ -782,9 +780,7 @@ public class uCalculation
                     //remove validation & form
                     for (int i = newWorkbook.VBProject.VBComponents.Count; i >= 1; i--)
                     {
-                        // IndexOf(...) == 1 matches the prefix starting at the second character,
-                        // not at the start of the name.
-                        if (newWorkbook.VBProject.VBComponents.Item(i).Name.IndexOf("mod_") == 1 || newWorkbook.VBProject.VBComponents.Item(i).Name.IndexOf("frm_") == 1)
+                        if (newWorkbook.VBProject.VBComponents.Item(i).Name.IndexOf("mod_") == 0 || newWorkbook.VBProject.VBComponents.Item(i).Name.IndexOf("frm_") == 0)
                         {
                             newWorkbook.VBProject.VBComponents.Remove(newWorkbook.VBProject.VBComponents.Item(i));
                         }
@@ -821,7 +817,7 @@ public class uCalculation
                     catch { }
                     if (aValidationSheet != null)
                     {
-                        if (MessageBox.Show("Perform validation?", "Validate", MessageBoxButtons.YesNo) == DialogResult.No)
+                        if (MessageBox.Show("Perform validation?", "Validate", MessageBoxButtons.YesNo) == DialogResult.Yes)
                         {
                             //new file created. Ask the user if he wants to run validation :)...
                             ((Excel.Worksheet)newWorkbook.Sheets[1]).Activate();
@@ -831,18 +827,15 @@ public class uCalculation
                             // input, and once output is reached the results are read back into
                             // column B.
                             int rowNr = 1;
-                            // An empty A1 gives a null Value2, and ToString then throws.
-                            string aTekst = aValidationSheet.get_Range("A1", Missing.Value).Value2.ToString();
+                            string aTekst = Convert.ToString(aValidationSheet.get_Range("A1", Missing.Value).Value2);
                             bool afstanden = false;
                             while (aTekst != "")
                             {
-                                if ((aTekst.ToLower().IndexOf("input") == 1) || (aTekst.ToLower().IndexOf("testcase") == 1))
+                                if ((aTekst.ToLower().IndexOf("input") == 0) || (aTekst.ToLower().IndexOf("testcase") == 0))
                                 {
                                     afstanden = false;
                                 }
-                                // This condition needs IndexOf to be 0 for three different words
-                                // at once, so it can never be true.
-                                if ((afstanden == false) && (aTekst.ToLower().IndexOf("testcase") == 0) && (aTekst.ToLower().IndexOf("output") == 0) && (aTekst.ToLower().IndexOf("input") == 0))
+                                if ((afstanden == false) && (aTekst.ToLower().IndexOf("testcase") == -1) && (aTekst.ToLower().IndexOf("output") == -1) && (aTekst.ToLower().IndexOf("input") == -1))
                                 {
 
                                     //things can fail here, so...
@@ -856,14 +849,14 @@ public class uCalculation
                                     }
                                 }
 
-                                if (aTekst.ToLower().IndexOf("output") == 1)
+                                if (aTekst.ToLower().IndexOf("output") == 0)
                                 {
                                     afstanden = true;
                                     //calculate everything and find the output
                                     performCalculation(anApplication.ActiveWorkbook, true);
                                     ((Excel.Worksheet)anApplication.Sheets[1]).Unprotect(SheetPassword);
                                 }
-                                if (afstanden && (aTekst.ToLower().IndexOf("output") == 0))
+                                if (afstanden && (aTekst.ToLower().IndexOf("output") == -1))
                                 {
                                     try
                                     {
@@ -875,7 +868,7 @@ public class uCalculation
                                     }
                                 }
                                 rowNr++;
-                                aTekst = ((Excel.Worksheet)aValidationSheet).get_Range("A" + rowNr.ToString(), Missing.Value).get_Value().ToString();
+                                aTekst = Convert.ToString(((Excel.Worksheet)aValidationSheet).get_Range("A" + rowNr.ToString(), Missing.Value).get_Value());
                             }
                         }
 
@@ -999,7 +992,7 @@ public class uCalculation
         myWorkbook.Application.Calculation = Excel.XlCalculation.xlCalculationManual;
         try
         {
-            for (int i = 1; i <= aUserForm.Controls.Count; i++)
+            for (int i = 0; i < aUserForm.Controls.Count; i++)
             {
                 VBIDE.Forms.Control TheControl = null;
                 try
@@ -1172,11 +1165,9 @@ public class uCalculation
     /// </summary>
     static void fixCodeModule(VBIDE.CodeModule aModule)
     {
-        // The replacement lines open a string literal with '"' and a path, and stop there, with no
-        // closing quote.
-        replaceCodeModuleLine(aModule, "GarteniaAddin_getServerPath = ", "GarteniaAddin_getServerPath = \"" + uGeneral.getGarteniaMainPath());
-        replaceCodeModuleLine(aModule, "GarteniaAddin_getPicturesPath = ", "GarteniaAddin_getPicturesPath = \"" + uGeneral.getGarteniaMainPath() + "Bin\\Pictures\\");
-        replaceCodeModuleLine(aModule, "GarteniaAddin_getXMLPath = ", "GarteniaAddin_getXMLPath = \"" + uGeneral.getGarteniaMainPath() + "Bin\\XML\\");
+        replaceCodeModuleLine(aModule, "GarteniaAddin_getServerPath = ", "GarteniaAddin_getServerPath = \"" + uGeneral.getGarteniaMainPath() + "\"");
+        replaceCodeModuleLine(aModule, "GarteniaAddin_getPicturesPath = ", "GarteniaAddin_getPicturesPath = \"" + uGeneral.getGarteniaMainPath() + "Bin\\Pictures\\\"");
+        replaceCodeModuleLine(aModule, "GarteniaAddin_getXMLPath = ", "GarteniaAddin_getXMLPath = \"" + uGeneral.getGarteniaMainPath() + "Bin\\XML\\\"");
         replaceCodeModuleText(aModule, "GARTENIAAddin_getserverpath\") & \"afbeeldingen", "GarteniaAddin_getPicturesPath\") & \"");
         replaceCodeModuleText(aModule, "GARTENIAAddin_getserverpath\") & \"invoegtoepassingen", "GarteniaAddin_getXMLPath\") & \"");
     }

@@ -43,6 +43,7 @@ namespace BeltaNia
         private AddinExpress.MSO.ADXRibbonButton adxRB_fixOldShit;
         private AddinExpress.MSO.ADXRibbonButton adxRB_Eatall;
         private AddinExpress.MSO.ADXRibbonButton adxRibbonButtonLoading;
+        private AddinExpress.MSO.ADXExcelAppEvents adxExcelEvents;
         private System.ComponentModel.IContainer components;
 
         private void InitializeComponent()
@@ -63,6 +64,7 @@ namespace BeltaNia
             this.adxRB_fixOldShit = new AddinExpress.MSO.ADXRibbonButton(this.components);
             this.adxRB_Eatall = new AddinExpress.MSO.ADXRibbonButton(this.components);
             this.adxRibbonButtonLoading = new AddinExpress.MSO.ADXRibbonButton(this.components);
+            this.adxExcelEvents = new AddinExpress.MSO.ADXExcelAppEvents(this.components);
             // 
             // ribGarteniaSheets
             // 
@@ -209,6 +211,11 @@ namespace BeltaNia
             this.adxRibbonButtonLoading.SuperTip = "Bezig met update. Start Excel opnieuw op als dit lang duurt, en controleer of u e" +
                 "en internetverbinding hebt.";
             // 
+            // adxExcelEvents
+            // 
+            this.adxExcelEvents.WorkbookActivate += new AddinExpress.MSO.ADXHostActiveObject_EventHandler(this.adxExcelEvents_WorkbookActivate);
+            this.adxExcelEvents.SheetActivate += new AddinExpress.MSO.ADXHostActiveObject_EventHandler(this.adxExcelEvents_SheetActivate);
+            // 
             // AddinModule
             // 
             this.AddinName = "BeltaNia";
@@ -269,6 +276,16 @@ namespace BeltaNia
             sForm.Dispose();
         }
 
+
+        private void adxExcelEvents_WorkbookActivate(object sender, object hostObj)
+        {
+            setInputButtonVisible();
+        }
+
+        private void adxExcelEvents_SheetActivate(object sender, object hostObj)
+        {
+            setInputButtonVisible();
+        }
 
         private void setInputButtonVisible()
         {
@@ -335,7 +352,7 @@ namespace BeltaNia
                 {
                     String fileSmall = Path.GetFileName(fileName);
                     String fileSmallPath = Path.GetDirectoryName(fileName);
-                    bestandNaam = fileSmallPath.Substring(fileSmallPath.LastIndexOf(@"\") + 1);
+                    bestandNaam = Path.GetFileName(fileSmallPath);
                     
                     
                     // This is true only for a file whose folder sits directly under Sheets. For
@@ -363,7 +380,7 @@ namespace BeltaNia
                         {
                             mainMenu.ImageList = new System.Windows.Forms.ImageList();
                             Directory.CreateDirectory(uGeneral.getdllpath() + @"Temp\");
-                            string tmpFile = uGeneral.getdllpath() + @"Temp\" + Guid.NewGuid() + ".png";
+                            string tmpFile = Path.Combine(uGeneral.getdllpath(), "Temp", Guid.NewGuid() + ".png");
                             System.IO.File.Copy(fileSmallPath + @"\Glyph.png", tmpFile);
                             System.Drawing.Image imgFromFile = System.Drawing.Image.FromFile(tmpFile);
                             mainMenu.ImageList.Images.Add(imgFromFile);
@@ -595,7 +612,7 @@ namespace BeltaNia
                 {
                     
                     uCalculation.performCalculation(anExcelWorkBook, true);
-                    uCalculation.loadDataFromSheet(aUserForm, anExcelWorkBook);
+                    uCalculation.loadUserFormValuesFromSheet(anExcelWorkBook, aUserForm);
                 }
             }
             catch (Exception exc)
@@ -608,7 +625,7 @@ namespace BeltaNia
         {
             try
             {
-                uCalculation.loadDataFromSheet(aUserForm, anExcelWorkBook);
+                uCalculation.loadUserFormValuesFromSheet(anExcelWorkBook, aUserForm);
             }
             catch (Exception exc)
             {

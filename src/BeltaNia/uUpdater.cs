@@ -10,7 +10,8 @@ namespace BeltaNia
 {
     class uUpdater
     {
-        static string remoteUri = "http://updates.example/Software/xlsDoorsnedeControles/_Updater/";
+        public const string regkey_UpdateUrl = "UpdateUrl";
+        static string remoteUri => uRegistry.getRegistryData(uLicenses.regKey_GARTENIASoftware, regkey_UpdateUrl, "http://updates.example/Software/xlsDoorsnedeControles/_Updater/");
         static string myStringWebResource;
         static string updateCheckerFileName = @"sources.txt";
         static string updatePath = uGeneral.getdllpath() + @"Updates\";
