@@ -53,6 +53,9 @@ namespace Microsoft.Office.Interop.Excel
         public XlCutCopyMode CutCopyMode { get; set; }
         public object StatusBar { get; set; }
         internal Range Clipboard;
+        // VBA kept with the files saved in this session (ClosedXML does not keep a VBA project).
+        internal readonly Dictionary<string, List<VBComponent>> SavedVba = new Dictionary<string, List<VBComponent>>();
+        internal static string Key(string file) => System.IO.Path.GetFullPath(file).Replace('\\', '/').ToLowerInvariant();
         public event AppEvents_WorkbookActivateEventHandler WorkbookActivate;
         public event AppEvents_SheetActivateEventHandler SheetActivate;
 
@@ -92,21 +95,26 @@ namespace Microsoft.Office.Interop.Excel
             var file = Template as string;
             var book = file == null ? new XLWorkbook() : new XLWorkbook(file);
             if (book.Worksheets.Count == 0) book.AddWorksheet("Sheet1");
-            var stem = file == null ? "Book" : System.IO.Path.GetFileNameWithoutExtension(file);
-            return Opened(new Workbook(app, book, stem + (++counter), ""));
+            var stem = file == null ? "Book" : System.IO.Path.GetFileNameWithoutExtension(file.Replace('\\', '/'));
+            return Opened(new Workbook(app, book, stem + (++counter), ""), file);
         }
 
-        public Workbook Open(string Filename)
+        // As in Excel, a template opens as a new workbook based on it unless Editable is true.
+        public Workbook Open(string Filename, object UpdateLinks = null, object ReadOnly = null, object Format = null,
+            object Password = null, object WriteResPassword = null, object IgnoreReadOnlyRecommended = null, object Origin = null,
+            object Delimiter = null, object Editable = null)
         {
-            var full = System.IO.Path.GetFullPath(Filename);
-            return Opened(new Workbook(app, new XLWorkbook(full), full, System.IO.Path.GetDirectoryName(full)));
+            if (System.IO.Path.GetExtension(Filename).ToLower().StartsWith(".xlt") && !(Editable is true)) return Add(Filename);
+            var full = System.IO.Path.IsPathRooted(Filename) ? Filename : System.IO.Path.GetFullPath(Filename);
+            return Opened(new Workbook(app, new XLWorkbook(full), full, full.Substring(0, full.LastIndexOfAny(new[] { '/', '\\' }))), full);
         }
 
-        Workbook Opened(Workbook wb)
+        Workbook Opened(Workbook wb, string file)
         {
+            if (file != null && app.SavedVba.TryGetValue(Application.Key(file), out var saved))
+                foreach (var c in saved) wb.VBProject.VBComponents.List.Add(c.Copy());
             List.Add(wb);
             app.Activate(wb);
-            ((Worksheet)wb.Sheets[1]).Activate();
             return wb;
         }
     }
@@ -121,6 +129,7 @@ namespace Microsoft.Office.Interop.Excel
             Sheets = new Sheets(this, book.Worksheets.Select(ws => new Worksheet(this, ws)).ToList());
             Names = new Names(this, null);
             VBProject = new VBProject(this);
+            active = Sheets.List[0];
         }
         public Application Application { get; }
         public string FullName { get; private set; }
@@ -135,16 +144,18 @@ namespace Microsoft.Office.Interop.Excel
             object ReadOnlyRecommended = null, object CreateBackup = null, XlSaveAsAccessMode AccessMode = XlSaveAsAccessMode.xlNoChange,
             object ConflictResolution = null, object AddToMru = null, object TextCodepage = null, object TextVisualLayout = null, object Local = null)
         {
-            var file = System.IO.Path.GetFullPath((string)Filename);
+            var file = (string)Filename;
             Book.SaveAs(file);
-            FullName = file; Path = System.IO.Path.GetDirectoryName(file);
+            Application.SavedVba[Application.Key(file)] = VBProject.VBComponents.List
+                .Where(c => c.Type != vbext_ComponentType.vbext_ct_Document).Select(c => c.Copy()).ToList();
+            FullName = file; Path = file.Substring(0, file.LastIndexOfAny(new[] { '/', '\\' }));
         }
 
         public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)
         {
             if (SaveChanges is bool save && save)
             {
-                if (Filename is string f) SaveAs(f); else if (Path != "") Book.Save();
+                SaveAs(Filename as string ?? FullName);
             }
             var books = Application.Workbooks.List;
             books.Remove(this);
@@ -156,9 +167,8 @@ namespace Microsoft.Office.Interop.Excel
         // A sheet-scoped name of the given sheet first, then a workbook name, else null.
         internal Range FindName(string name, Worksheet scope)
         {
-            IXLNamedRange named = null;
-            if (scope != null) named = scope.Sheet.NamedRanges.NamedRange(name);
-            if (named == null) named = Book.NamedRanges.NamedRange(name);
+            bool Match(IXLNamedRange n) => string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase);
+            var named = (scope == null ? null : scope.Sheet.NamedRanges.FirstOrDefault(Match)) ?? Book.NamedRanges.FirstOrDefault(Match);
             var range = named?.Ranges.FirstOrDefault();
             return range == null ? null : new Range(SheetOf(range.Worksheet), range);
         }
@@ -425,7 +435,7 @@ namespace Microsoft.Office.Interop.Excel
             Range range;
             if (scope != null)
             {
-                var named = scope.Sheet.NamedRanges.NamedRange(name)?.Ranges.FirstOrDefault();
+                var named = scope.Sheet.NamedRanges.FirstOrDefault(n => string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase))?.Ranges.FirstOrDefault();
                 range = named == null ? null : new Range(scope, named);
             }
             else range = book.FindName(name, (Worksheet)book.ActiveSheet);

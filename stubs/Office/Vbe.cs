@@ -80,6 +80,7 @@ namespace Microsoft.Vbe.Interop
         public string Name { get; set; }
         public vbext_ComponentType Type { get; }
         public CodeModule CodeModule { get; }
+        internal VBComponent Copy() => new VBComponent(Name, Type, CodeModule.Lines);
     }
 
     public class CodeModule
@@ -87,6 +88,7 @@ namespace Microsoft.Vbe.Interop
         readonly List<string> lines;
         internal CodeModule(IEnumerable<string> code) { lines = code.ToList(); }
         public int CountOfLines => lines.Count;
+        internal List<string> Lines => lines.ToList();
 
         public string get_Lines(int StartLine, int Count) =>
             string.Join("\r\n", lines.Skip(StartLine - 1).Take(Math.Max(0, Count)));
