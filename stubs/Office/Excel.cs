@@ -308,7 +308,19 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
         public object HasFormula => First.HasFormula;
-        public object Text => First.GetFormattedString();
+        // The value as displayed, in the cell's number format.
+        public object Text
+        {
+            get
+            {
+                var value = Read(First);
+                var format = First.Style.NumberFormat.Format;
+                if (value == null) return "";
+                if (string.IsNullOrEmpty(format) || format == "General" || value is string)
+                    return Convert.ToString(value, System.Globalization.CultureInfo.CurrentCulture);
+                return new ExcelNumberFormat.NumberFormat(format).Format(value, System.Globalization.CultureInfo.CurrentCulture);
+            }
+        }
         public Interior Interior => new Interior(block ?? First.AsRange());
         public Validation Validation => new Validation(First);
 

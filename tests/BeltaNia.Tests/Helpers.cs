@@ -130,7 +130,7 @@ namespace BeltaNia.Tests
         protected static string GetSetting(string name) =>
             uRegistry.getRegistryData(uLicenses.regKey_GARTENIASoftware, name, null);
 
-        public void Dispose()
+        public virtual void Dispose()
         {
             using (var key = Registry.CurrentUser.CreateSubKey(uLicenses.regKey_GARTENIASoftware))
             {
