@@ -1,6 +1,6 @@
 // Example host: does Excel's part for the BeltaNia add-in. It creates the Excel stand-in, loads
 // AddinModule through the Add-in Express stand-in, mirrors the ribbon tab in a menu strip and
-// shows the active sheet's used cells. Arguments: a file to open, or a ribbon path to click
+// shows the active sheet's used cells (with their colour index). Arguments: a file to open, or a ribbon path to click
 // such as Sheets/Beams/Beam.
 using System;
 using System.IO;
@@ -84,7 +84,8 @@ namespace ExcelHost
             if (sheet == null) return;
             var text = "[" + excel.ActiveWorkbook.FullName + "] " + sheet.Name + Environment.NewLine;
             foreach (Excel.Range cell in sheet.UsedRange)
-                text += cell.get_Address(false, false) + "\t" + cell.Value + "\t" + cell.Formula + Environment.NewLine;
+                text += cell.get_Address(false, false) + "\t" + cell.Value + "\t" + cell.Formula
+                    + (Convert.ToInt32(cell.Interior.ColorIndex) == -4142 ? "" : "\tcolour " + cell.Interior.ColorIndex) + Environment.NewLine;
             cells.Text = text;
             Console.Write(text);
         }

@@ -398,8 +398,13 @@ namespace Microsoft.Office.Interop.Excel
         // Excel's ColorIndex 1..56 is the legacy indexed palette from entry 8 on.
         public object ColorIndex
         {
-            get { var c = range.FirstCell().Style.Fill.BackgroundColor; return c.ColorType == XLColorType.Indexed ? c.Indexed - 7 : (object)null; }
-            set => range.Style.Fill.BackgroundColor = XLColor.FromIndex(Convert.ToInt32(value) + 7);
+            get
+            {
+                var fill = range.FirstCell().Style.Fill;
+                if (fill.PatternType == XLFillPatternValues.None) return -4142; // xlColorIndexNone
+                return fill.BackgroundColor.ColorType == XLColorType.Indexed ? fill.BackgroundColor.Indexed - 7 : (object)null;
+            }
+            set => range.Style.Fill.SetPatternType(XLFillPatternValues.Solid).Fill.SetBackgroundColor(XLColor.FromIndex(Convert.ToInt32(value) + 7));
         }
     }
 

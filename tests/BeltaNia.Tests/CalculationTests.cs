@@ -33,8 +33,10 @@ namespace BeltaNia.Tests
             Assert.False((bool)sheet.get_Range("B6").HasFormula);
             Assert.Equal(2.0, sheet.get_Range("B6").Value);
 
+            File.AppendAllText(Fmf, uEncryption.Encrypt("$C$9==\"C:\\Program Files (x86)\\GarteniaSoftware\\a.xml\"", false) + "\r\n");
             Assert.True(uCalculation.decryptFormulas(sheet));
             Assert.Equal("=B5*2", sheet.get_Range("B6").Formula);
+            Assert.Equal("=\"" + Dll + "a.xml\"", sheet.get_Range("C9").Formula);
             sheet.get_Range("B5").Value = 4;
             Assert.Equal(8.0, sheet.get_Range("B6").Value);
         }
