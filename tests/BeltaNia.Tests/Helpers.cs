@@ -100,7 +100,7 @@ namespace BeltaNia.Tests
 
     /// <summary>
     /// Each test starts from empty add-in folders beside BeltaNia.dll, with the main module in
-    /// Bin\Resources, and gets the registry values it changes put back afterwards.
+    /// Bin\Resources, and from empty settings; the settings are put back afterwards.
     /// </summary>
     public abstract class AddinTest : IDisposable
     {
@@ -112,7 +112,11 @@ namespace BeltaNia.Tests
         protected AddinTest()
         {
             using (var key = Registry.CurrentUser.CreateSubKey(uLicenses.regKey_GARTENIASoftware))
-                foreach (var name in key.GetValueNames()) settings[name] = key.GetValue(name);
+                foreach (var name in key.GetValueNames())
+                {
+                    settings[name] = key.GetValue(name);
+                    key.DeleteValue(name);
+                }
             foreach (var dir in new[] { "Sheets", "Bin", "Updates", "Temp" })
                 if (Directory.Exists(Dll + dir)) Directory.Delete(Dll + dir, true);
             if (Directory.Exists(Dev)) Directory.Delete(Dev, true);

@@ -49,7 +49,7 @@ namespace BeltaNia.Tests
             Assert.Equal("Sheets [" + DateTime.Today.ToShortDateString() + "]", sheets.Caption);
             var beams = Assert.IsType<ADXRibbonMenu>(Assert.Single(sheets.Controls));
             Assert.Equal("Beams", beams.Caption);
-            Assert.Equal(1, beams.ImageList.Images.Count);
+            Assert.Equal(16, beams.ImageList.Images[0].Width);
             var steel = Assert.Single(beams.Controls);
             Assert.Equal("Steel", steel.Caption);
             Assert.Equal(new[] { "Beam", "Column", "Deep" }, steel.Controls.Select(c => c.Caption));
