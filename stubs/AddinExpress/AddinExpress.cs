@@ -144,7 +144,6 @@ namespace AddinExpress.MSO
         readonly List<ADXRibbonControl> list = new List<ADXRibbonControl>();
         internal ADXRibbonControls(ADXRibbonControl owner) { this.owner = owner; }
         public int Count => list.Count;
-        public ADXRibbonControl this[int index] => list[index];
 
         public ADXRibbonControl Add(ADXRibbonControl control)
         {

@@ -87,7 +87,6 @@ namespace Microsoft.Office.Interop.Excel
         internal readonly List<Workbook> List = new List<Workbook>();
         int counter;
         internal Workbooks(Application app) { this.app = app; }
-        public int Count => List.Count;
         public IEnumerator GetEnumerator() => List.GetEnumerator();
 
         public Workbook Add(object Template = null)
@@ -179,7 +178,6 @@ namespace Microsoft.Office.Interop.Excel
         readonly Workbook book;
         internal readonly List<Worksheet> List;
         internal Sheets(Workbook book, List<Worksheet> list) { this.book = book; List = list; }
-        public int Count => List.Count;
         public object this[object Index]
         {
             get
@@ -268,8 +266,6 @@ namespace Microsoft.Office.Interop.Excel
 
         public int Count => block != null ? block.RowCount() * block.ColumnCount() : scattered.Count;
         public IEnumerator GetEnumerator() => UsedCells.Select(c => new Range(sheet, c.AsRange())).ToList().GetEnumerator();
-        public Application Application => sheet.Application;
-        public Worksheet Worksheet => sheet;
 
         static object Read(IXLCell c)
         {
@@ -488,18 +484,15 @@ namespace Microsoft.Office.Interop.Excel
         readonly IXLComment comment;
         internal Comment(IXLComment comment) { this.comment = comment; }
         public bool Visible { get => comment.Visible; set => comment.Visible = value; }
-        public string Text() => comment.Text;
     }
 
-    public class Shapes : IEnumerable
+    public class Shapes
     {
         readonly List<Shape> list = new List<Shape>();
-        public int Count => list.Count;
-        public IEnumerator GetEnumerator() => list.GetEnumerator();
 
         public Shape AddPicture(string Filename, Core.MsoTriState LinkToFile, Core.MsoTriState SaveWithDocument, float Left, float Top, float Width, float Height)
         {
-            var shape = new Shape(this) { Name = "Picture " + (list.Count + 1), Filename = Filename, Left = Left, Top = Top, Width = Width, Height = Height };
+            var shape = new Shape { Name = "Picture " + (list.Count + 1), Filename = Filename };
             list.Add(shape);
             return shape;
         }
@@ -514,13 +507,9 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Shape
     {
-        internal Shape(Shapes owner) { }
+        internal Shape() { }
         public string Name { get; set; }
         public string Filename { get; internal set; }
-        public float Left { get; internal set; }
-        public float Top { get; internal set; }
-        public float Width { get; internal set; }
-        public float Height { get; internal set; }
     }
 
     public class ShapeRange

@@ -19,13 +19,12 @@ namespace Microsoft.Vbe.Interop
         public VBProjects VBProjects => new VBProjects(app.Workbooks.Cast<Workbook>().Select(wb => wb.VBProject).ToList());
     }
 
-    public class VBProjects : IEnumerable
+    public class VBProjects
     {
         readonly List<VBProject> list;
         internal VBProjects(List<VBProject> list) { this.list = list; }
         public int Count => list.Count;
         public VBProject Item(object index) => list[Convert.ToInt32(index) - 1];
-        public IEnumerator GetEnumerator() => list.GetEnumerator();
     }
 
     public class VBProject
@@ -47,7 +46,7 @@ namespace Microsoft.Vbe.Interop
     {
         internal readonly List<VBComponent> List = new List<VBComponent>();
         public int Count => List.Count;
-        public VBComponent Item(object index) => index is string name ? List.First(c => c.Name == name) : List[Convert.ToInt32(index) - 1];
+        public VBComponent Item(object index) => List[Convert.ToInt32(index) - 1];
         public IEnumerator GetEnumerator() => List.ToList().GetEnumerator();
 
         public void Remove(VBComponent VBComponent)
@@ -87,7 +86,6 @@ namespace Microsoft.Vbe.Interop
     {
         readonly List<string> lines;
         internal CodeModule(IEnumerable<string> code) { lines = code.ToList(); }
-        public int CountOfLines => lines.Count;
         internal List<string> Lines => lines.ToList();
 
         public string get_Lines(int StartLine, int Count) =>
