@@ -56,6 +56,8 @@ namespace Microsoft.Office.Interop.Excel
         // VBA kept with the files saved in this session (ClosedXML does not keep a VBA project).
         internal readonly Dictionary<string, List<VBComponent>> SavedVba = new Dictionary<string, List<VBComponent>>();
         internal static string Key(string file) => System.IO.Path.GetFullPath(file).Replace('\\', '/').ToLowerInvariant();
+        // The folder part as Excel gives it, the separators left as the caller wrote them.
+        internal static string FolderOf(string file) => file.Substring(0, file.LastIndexOfAny(new[] { '/', '\\' }));
         public event AppEvents_WorkbookActivateEventHandler WorkbookActivate;
         public event AppEvents_SheetActivateEventHandler SheetActivate;
 
@@ -105,7 +107,7 @@ namespace Microsoft.Office.Interop.Excel
         {
             if (System.IO.Path.GetExtension(Filename).ToLower().StartsWith(".xlt") && !(Editable is true)) return Add(Filename);
             var full = System.IO.Path.IsPathRooted(Filename) ? Filename : System.IO.Path.GetFullPath(Filename);
-            return Opened(new Workbook(app, new XLWorkbook(full), full, full.Substring(0, full.LastIndexOfAny(new[] { '/', '\\' }))), full);
+            return Opened(new Workbook(app, new XLWorkbook(full), full, Application.FolderOf(full)), full);
         }
 
         Workbook Opened(Workbook wb, string file)
@@ -147,7 +149,7 @@ namespace Microsoft.Office.Interop.Excel
             Book.SaveAs(file);
             Application.SavedVba[Application.Key(file)] = VBProject.VBComponents.List
                 .Where(c => c.Type != vbext_ComponentType.vbext_ct_Document).Select(c => c.Copy()).ToList();
-            FullName = file; Path = file.Substring(0, file.LastIndexOfAny(new[] { '/', '\\' }));
+            FullName = file; Path = Application.FolderOf(file);
         }
 
         public void Close(object SaveChanges = null, object Filename = null, object RouteWorkbook = null)
@@ -163,12 +165,14 @@ namespace Microsoft.Office.Interop.Excel
 
         internal Worksheet SheetOf(IXLWorksheet ws) => Sheets.List.First(s => s.Sheet == ws);
 
+        // A name's range in one scope; names ignore case, as in Excel.
+        internal static IXLRange Lookup(IXLNamedRanges names, string name) =>
+            names.FirstOrDefault(n => string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase))?.Ranges.FirstOrDefault();
+
         // A sheet-scoped name of the given sheet first, then a workbook name, else null.
         internal Range FindName(string name, Worksheet scope)
         {
-            bool Match(IXLNamedRange n) => string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase);
-            var named = (scope == null ? null : scope.Sheet.NamedRanges.FirstOrDefault(Match)) ?? Book.NamedRanges.FirstOrDefault(Match);
-            var range = named?.Ranges.FirstOrDefault();
+            var range = (scope == null ? null : Lookup(scope.Sheet.NamedRanges, name)) ?? Lookup(Book.NamedRanges, name);
             return range == null ? null : new Range(SheetOf(range.Worksheet), range);
         }
     }
@@ -448,7 +452,7 @@ namespace Microsoft.Office.Interop.Excel
             Range range;
             if (scope != null)
             {
-                var named = scope.Sheet.NamedRanges.FirstOrDefault(n => string.Equals(n.Name, name, StringComparison.OrdinalIgnoreCase))?.Ranges.FirstOrDefault();
+                var named = Workbook.Lookup(scope.Sheet.NamedRanges, name);
                 range = named == null ? null : new Range(scope, named);
             }
             else range = book.FindName(name, (Worksheet)book.ActiveSheet);

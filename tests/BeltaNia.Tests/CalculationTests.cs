@@ -17,8 +17,7 @@ namespace BeltaNia.Tests
             text.Contains("format the formulas") ? "No" : text.Contains("Perform validation?") ? "Yes" : null;
 
         static ADXRibbonButton DevelopmentButton(AddinModule module, string caption) =>
-            (ADXRibbonButton)module.GetContainer().Components.OfType<ADXRibbonTab>().Single()
-                .Controls.Single(g => g.Caption == "Development").Controls.Single(b => b.Caption == caption);
+            (ADXRibbonButton)Find(Find(TabOf(module), "Development"), caption);
 
         [Fact]
         public void FormulasRoundTripThroughTheEncryptedFile()

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
+using AddinExpress.MSO;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 using Xunit;
@@ -172,6 +173,12 @@ namespace BeltaNia.Tests
                 book.SaveAs(file);
             }
         }
+
+        protected static ADXRibbonTab TabOf(AddinModule module) => module.GetContainer().Components.OfType<ADXRibbonTab>().Single();
+
+        // A ribbon control by caption; the Sheets group's caption may carry the update date.
+        protected static ADXRibbonControl Find(ADXRibbonControl parent, string caption) =>
+            parent.Controls.Single(c => c.Caption == caption || c.Caption.StartsWith(caption + " ["));
 
         protected static AddinModule Connect(Microsoft.Office.Interop.Excel.Application excel)
         {

@@ -44,8 +44,7 @@ namespace BeltaNia.Tests
         public void SettingsButtonStoresWhatWasTypedAndCancelStoresNothing()
         {
             SetSetting(uGeneral.regkey_YourName, "");
-            var settingsButton = (ADXRibbonButton)Connect(new Excel.Application()).GetContainer().Components.OfType<ADXRibbonButton>()
-                .Single(b => b.Caption == "Settings");
+            var settingsButton = (ADXRibbonButton)Find(Find(TabOf(Connect(new Excel.Application())), "Settings"), "Settings");
             var shown = "";
 
             Dialogs.Run(settingsButton.Click, (form, text) =>

@@ -10,11 +10,6 @@ namespace BeltaNia.Tests
 {
     public class RibbonTests : AddinTest
     {
-        static ADXRibbonControl Find(ADXRibbonControl parent, string caption) =>
-            parent.Controls.Single(c => c.Caption == caption || c.Caption.StartsWith(caption + " ["));
-
-        static ADXRibbonTab TabOf(AddinModule module) => module.GetContainer().Components.OfType<ADXRibbonTab>().Single();
-
         // Bitmap.Save goes to native code, which takes no '\' as a separator.
         static void SaveImage(string file, int width, int height)
         {
