@@ -356,9 +356,19 @@ namespace BeltaNia
                     
                     
                     // This is true only for a file whose folder sits directly under Sheets. For
-                    // Sheets\A\x.xltm the folder's parent is Sheets, so the file opens a new
-                    // top-level menu named "A".
-                    if (folder.ToLower().Contains(Path.GetDirectoryName(fileSmallPath).ToLower()))
+                    // Sheets\A\x.xltm the folder's parent is Sheets, so the folder's first file opens
+                    // a new top-level menu named "A", and its later files find that menu again.
+                    bool isTopLevelFile = folder == Path.GetDirectoryName(fileSmallPath).ToLower() + @"\";
+                    AddinExpress.MSO.ADXRibbonControl folderMenu = null;
+                    foreach (AddinExpress.MSO.ADXRibbonControl aControl in ADXRibbonGroupSheets.Controls)
+                    {
+                        if (isTopLevelFile && aControl.SuperTip == fileSmallPath) folderMenu = aControl;
+                    }
+                    if (folderMenu != null)
+                    {
+                        mainMenu = (AddinExpress.MSO.ADXRibbonMenu)folderMenu;
+                    }
+                    else if (isTopLevelFile)
                     {
                         mainMenu = new AddinExpress.MSO.ADXRibbonMenu(this.components);
                         ADXRibbonGroupSheets.Controls.Add(mainMenu);
@@ -389,8 +399,11 @@ namespace BeltaNia
 
 
                         }
-                        // The file that opened a top-level menu is consumed here. This happens
-                        // even when it is a template, so it does not also become a button.
+                    }
+                    // Other files of a top-level folder are consumed here. A template stays and
+                    // becomes a button of the folder's menu below.
+                    if (isTopLevelFile && Path.GetExtension(fileSmall).ToLower() != ".xltm")
+                    {
                         fileList[a] = "";
                     }
 
@@ -431,7 +444,7 @@ namespace BeltaNia
                             {
                                 subMenu = new AddinExpress.MSO.ADXRibbonMenu(this.components);
                                 mainMenu.Controls.Add(subMenu);
-                                subMenu.Id = mainMenu.Id + mainMenu.Controls.Count.ToString();
+                                subMenu.Id = mainMenu.Id + "sub" + mainMenu.Controls.Count.ToString();
                                 subMenu.Dynamic = true;
                                 subMenu.Caption = bestandNaam;
                                 subMenu.SuperTip = fileSmallPath;

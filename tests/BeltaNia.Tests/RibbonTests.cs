@@ -58,6 +58,28 @@ namespace BeltaNia.Tests
         }
 
         [Fact]
+        public void EachTopLevelFolderGetsOneMenuAndEveryIdIsUnique()
+        {
+            var files = new[] { @"A\a.txt", @"B\b.txt" }
+                .Concat(Enumerable.Range(1, 8).Select(i => @"B\Sub\t" + i + ".xltm"))
+                .Concat(new[] { @"B\x.xltm", @"C\c.txt", "Loose.xltm" });
+            foreach (var file in files)
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Dll + @"Sheets\" + file));
+                File.WriteAllText(Dll + @"Sheets\" + file, "");
+            }
+            NoUpdateToday();
+
+            var sheets = Find(TabOf(Connect(new Excel.Application())), "Sheets");
+
+            Assert.Equal(new[] { "A", "B", "C" }, sheets.Controls.Select(c => c.Caption));
+            Assert.Equal(new[] { "Sub", "x" }, Find(sheets, "B").Controls.Select(c => c.Caption));
+            Assert.Equal(8, Find(Find(sheets, "B"), "Sub").Controls.Count);
+            var ids = sheets.Controls.SelectMany(m => new[] { m }.Concat(m.Controls).Concat(m.Controls.SelectMany(c => c.Controls))).Select(c => c.Id).ToList();
+            Assert.Equal(ids.Count, ids.Distinct().Count());
+        }
+
+        [Fact]
         public void TemplateButtonOpensTheTemplateAndStopsAtTheLicence()
         {
             MakeTemplate(Dll + @"Sheets\Beams\Steel\Beam.xltm", "Beam", "1.0");
