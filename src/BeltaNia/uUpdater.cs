@@ -51,14 +51,13 @@ namespace BeltaNia
 
                 myStringWebResource = remoteUri + updateCheckerFileName;
 
+                wc.DownloadFileCompleted += new AsyncCompletedEventHandler(wc_DownloadUpdateFileCompleted);
                 wc.DownloadFileAsync(
                                 // Param1 = Link of file
                                 new System.Uri(myStringWebResource),
                                 // Param2 = Path to save
                                 updateCheckerFile
                             );
-
-                wc.DownloadFileCompleted += new AsyncCompletedEventHandler(wc_DownloadUpdateFileCompleted);
 
             }
 
@@ -67,7 +66,7 @@ namespace BeltaNia
         public static void wc_DownloadUpdateFileCompleted(
             object sender, AsyncCompletedEventArgs e)
         {
-            if (File.Exists(updateCheckerFile))
+            if (e.Error == null && File.Exists(updateCheckerFile))
             {
                 if (updatedOn(updateCheckerFile) > updatedOn(updateCheckerPrevFile))
                 {
@@ -86,19 +85,18 @@ namespace BeltaNia
             try { File.Delete(downloadedSourcesFile); }
             catch { }
 
+            wc.DownloadFileCompleted += new AsyncCompletedEventHandler(wc_DownloadUpdateSourcesCompleted);
             wc.DownloadFileAsync(
                             // Param1 = Link of file
                             new System.Uri(myStringWebResource),
                             // Param2 = Path to save
                             downloadedSourcesFile
                         );
-
-            wc.DownloadFileCompleted += new AsyncCompletedEventHandler(wc_DownloadUpdateSourcesCompleted);
         }
 
         public static void wc_DownloadUpdateSourcesCompleted(Object sender, AsyncCompletedEventArgs e)
         {
-            if (File.Exists(downloadedSourcesFile))
+            if (e.Error == null && File.Exists(downloadedSourcesFile))
             {
                 String ZipToUnpack = downloadedSourcesFile;
                 String x = "Extracted sources";
@@ -131,8 +129,14 @@ namespace BeltaNia
                     }
                     
                     // move new files to Bin and Sheets folder
-                    Directory.Move(updatePath + x + @"\Bin", uGeneral.getdllpath() + "Bin");
-                    Directory.Move(updatePath + x + @"\Sheets", uGeneral.getdllpath() + "Sheets");
+                    if (Directory.Exists(updatePath + x + @"\Bin"))
+                    {
+                        Directory.Move(updatePath + x + @"\Bin", uGeneral.getdllpath() + "Bin");
+                    }
+                    if (Directory.Exists(updatePath + x + @"\Sheets"))
+                    {
+                        Directory.Move(updatePath + x + @"\Sheets", uGeneral.getdllpath() + "Sheets");
+                    }
 
                     File.Delete(updateCheckerPrevFile);
                     File.Move(updateCheckerFile, updateCheckerPrevFile);

@@ -15,13 +15,13 @@ namespace BeltaNia.Tests
         Process server;
 
         // A plain static file server over a folder with sources.txt (dated) and sources.zip.
-        void Serve(DateTime date)
+        void Serve(DateTime date, bool withBin = true)
         {
             Directory.CreateDirectory(served);
             File.WriteAllText(Path.Combine(served, "sources.txt"), date.ToString() + "\r\n<b>New sheets</b>");
             using (var zip = new ZipFile())
             {
-                zip.AddEntry("Bin/Resources/new.txt", "new");
+                if (withBin) zip.AddEntry("Bin/Resources/new.txt", "new");
                 zip.AddEntry("Sheets/Beams/Steel/New.xltm", "template");
                 zip.Save(Path.Combine(served, "sources.zip"));
             }
@@ -62,6 +62,19 @@ namespace BeltaNia.Tests
             Assert.False(File.Exists(Dll + @"Bin\Resources\old.txt"));
             Assert.True(File.Exists(Dll + @"Sheets\Beams\Steel\New.xltm"));
             Assert.Equal(DateTime.Today, uUpdater.updatedOn(Prev));
+        }
+
+        [Fact]
+        public void SourcesWithoutBinReplaceOnlyTheSheets()
+        {
+            Serve(DateTime.Today, withBin: false);
+            File.WriteAllText(Prev, DateTime.Today.AddDays(-2).ToString());
+
+            var dialogs = Dialogs.Run(() => Update(() => File.ReadAllText(Prev).Contains("New sheets")));
+
+            Assert.Equal("ufmUpdated: Update ", Assert.Single(dialogs));
+            Assert.True(File.Exists(Dll + @"Bin\Resources\old.txt"));
+            Assert.True(File.Exists(Dll + @"Sheets\Beams\Steel\New.xltm"));
         }
 
         [Fact]
