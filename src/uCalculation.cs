@@ -89,6 +89,7 @@ public class uCalculation
                 // Scales the logo to a height of 23 points. For example, a 200×100 image gets a
                 // width of 46. It is right-aligned to the header with a 2-point margin.
                 float myWidth = myImage.Width * (23f / myImage.Height);
+                myImage.Dispose();
                 double aLeft1 = 0, aLeft2 = 0;
                 bool aDouble1 = double.TryParse(anExcelSheet.get_Range("header").Left.ToString(), out aLeft1);
                 bool aDouble2 = double.TryParse(anExcelSheet.get_Range("header").Width.ToString(), out aLeft2);
@@ -124,7 +125,8 @@ public class uCalculation
     /// This runs the whole cycle in order: import the main module, set the input language, apply
     /// the logo, check the lease, show the form, restore the formulas, run the sheet module,
     /// flatten the formulas again, and protect the sheet. It returns true only when that sequence
-    /// reaches the end without an exception. With onlyRefresh set, the VBA already in the workbook
+    /// reaches the end without an exception, with every formula restored and the sheet module's
+    /// calculation run without error. With onlyRefresh set, the VBA already in the workbook
     /// is reused and no form, cleanup or protection takes place.
     /// </summary>
     public static bool performCalculation(Workbook aWorkbook, bool onlyRefresh)
@@ -170,13 +172,14 @@ public class uCalculation
             return calulationPerformed;
         }
 
+        ufm_PleaseWait.Tfm_pleaseWait akdfm_PleaseWait = null;
         try
         {
             if (!onlyRefresh)
             {
                 showCalculationForm(anExcelSheet, aWorkbook, mainModule, mySheetNameAndVersion);
             }
-            ufm_PleaseWait.Tfm_pleaseWait akdfm_PleaseWait = new ufm_PleaseWait.Tfm_pleaseWait();
+            akdfm_PleaseWait = new ufm_PleaseWait.Tfm_pleaseWait();
             akdfm_PleaseWait.Show();
             akdfm_PleaseWait.Update();
             //     Calculate the formulas
@@ -184,7 +187,7 @@ public class uCalculation
             akdfm_PleaseWait.ProgressBar1.Value = 10;
             // Formulas must be back in place before the sheet module runs its calculation, and
             // they must be flattened again afterwards.
-            decryptFormulas(anExcelSheet);
+            bool calculationOk = decryptFormulas(anExcelSheet);
             akdfm_PleaseWait.ProgressBar1.Value = 33;
             //Get the code from the files. All sources are suppored to be in the XLA path...
             //code module
@@ -228,8 +231,10 @@ public class uCalculation
                     {
                         anExcelSheet.Application.Run(myCodeModuleName + "_performCalculation");
                     }
-                    catch
+                    catch (Exception ex)
                     {
+                        MessageBox.Show("Kan de berekening helaas niet uitvoeren \n" + ex.Message);
+                        calculationOk = false;
                     }
 
                     //unlink the module
@@ -267,12 +272,14 @@ public class uCalculation
                       Missing.Value, Missing.Value, Missing.Value, Missing.Value,
                       Missing.Value, Missing.Value, Missing.Value);
             }
-            calulationPerformed = true;
-            // If an exception occurs above, the wait form is never disposed, and screen updating
-            // stays off.
-            akdfm_PleaseWait.Dispose();
+            calulationPerformed = calculationOk;
         }
         catch { }
+        finally
+        {
+            if (akdfm_PleaseWait != null) akdfm_PleaseWait.Dispose();
+            anExcelSheet.Application.ScreenUpdating = true;
+        }
         return calulationPerformed;
 
     }
@@ -729,6 +736,10 @@ public class uCalculation
             return newWorkbook;
         }
         string aExistingVersion = sheetNameAndVersion((Excel.Worksheet)newWorkbook.Sheets[1]);
+        if (aExistingVersion == "")
+        {
+            return newWorkbook;
+        }
         string[] AllExistingFiles = Directory.GetFiles(uGeneral.getGarteniaDevPath() + "Originals\\", "origineel*" + aExistingVersion + ".xltm", System.IO.SearchOption.AllDirectories);
         string aFilePath = (AllExistingFiles.Length > 0) ? AllExistingFiles[0] : "";
         if (File.Exists(aFilePath))
@@ -880,6 +891,7 @@ public class uCalculation
                 finally
                 {
                     anApplication.DisplayAlerts = true;
+                    akdfm_PleaseWait.Dispose();
                 }
             }
         }

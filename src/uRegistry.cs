@@ -14,7 +14,11 @@ public class uRegistry
 		RegistryKey vKey;
 		vKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(key, true);
 		if (vKey == null) vKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(key);
-		if (vKey != null) vKey.SetValue(Name, Value);
+		if (vKey != null)
+		{
+			vKey.SetValue(Name, Value);
+			vKey.Close();
+		}
 	}
 
 	public static string getRegistryData(string Key, string Name, string aDefault)
@@ -30,6 +34,10 @@ public class uRegistry
 		catch 
 		{				
 			vResult = aDefault;
+		}
+		finally
+		{
+			if (vKey != null) vKey.Close();
 		}
 		return vResult;
 	}

@@ -22,7 +22,7 @@ public class uXML
         try
         {
             path.AddRange(aNode.Split('.'));
-            if (aFilename.Substring(aFilename.Length - 4).ToLower() != ".xml")
+            if (!aFilename.ToLower().EndsWith(".xml"))
             {
                 aFilename = aFilename + ".xml";
             }
@@ -35,6 +35,7 @@ public class uXML
                     foundnodename = "";
                     foreach (XmlNode vXMLNode in currentNode.ChildNodes)
                     {
+                        if (vXMLNode.NodeType != XmlNodeType.Element) continue;
                         string nodetitle = "";
                         if (vXMLNode.Attributes["name"] != null)
                         {
@@ -100,6 +101,7 @@ public class uXML
                     for (int i = 0; i < vNode.ChildNodes.Count; i++)
                     {
                         vSubNode = vNode.ChildNodes.Item(i);
+                        if (vSubNode.NodeType != XmlNodeType.Element) continue;
                         Result += (Result != "" ? ";" : "");
                         if (vSubNode.Attributes["name"] != null)
                         {

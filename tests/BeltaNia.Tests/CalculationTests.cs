@@ -73,6 +73,26 @@ namespace BeltaNia.Tests
         }
 
         [Fact]
+        public void ARefreshThatCannotRunLeavesTheTemplateAndNoWaitForm()
+        {
+            var template = Dll + @"Sheets\Beams\Steel\Beam.xltm";
+            MakeTemplate(template, "Beam", "1.0");
+            MakeTemplate(Dll + "Unknown.xltm", "Beam", "1.0", book => book.NamedRanges.Delete("version"));
+            File.SetLastWriteTime(template, DateTime.Now.AddDays(-1));
+            File.SetLastWriteTime(Dll + "Unknown.xltm", DateTime.Now.AddDays(-1));
+            MakeTemplate(Original, "Beam", "1.0");
+            File.Delete(Dll + @"Bin\Resources\MainGarteniaModule.bas");
+            var excel = new Excel.Application();
+
+            Dialogs.Run(() => uCalculation.addSpreadsheetFromMenu(excel, Dll + "Unknown.xltm"));
+            using (var unknown = new XLWorkbook(Dll + "Unknown.xltm")) Assert.False(unknown.NamedRanges.Contains("version"));
+
+            var dialogs = Dialogs.Run(() => uCalculation.addSpreadsheetFromMenu(excel, template));
+            Assert.Contains(dialogs, d => d.Contains("MainGarteniaModule.bas"));
+            Assert.Empty(System.Windows.Forms.Application.OpenForms.OfType<ufm_PleaseWait.Tfm_pleaseWait>());
+        }
+
+        [Fact]
         public void FixOldReplacesTheOldPaths()
         {
             MakeTemplate(Dll + @"Sheets\Beams\Steel\Beam.xltm", "Beam", "1.0", book =>

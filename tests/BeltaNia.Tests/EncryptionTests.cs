@@ -28,7 +28,7 @@ namespace BeltaNia.Tests
             Assert.Equal("", Utils.upperCaseFirstLetter(""));
             Assert.Equal("a b", Utils.removeDoublePreceedingAndTrailingSpaces(" a  b "));
             Assert.Equal("", Utils.removeDoublePreceedingAndTrailingSpaces(" "));
-            Assert.Equal("a\\b", Utils.removeQuotesPreceedingAndTrainling("\\a\\b\\"));
+            Assert.Equal("a\"b", Utils.removeQuotesPreceedingAndTrainling("\"a\"b\""));
             Assert.Equal("", Utils.removeQuotesPreceedingAndTrainling(""));
         }
     }

@@ -92,7 +92,7 @@ namespace BeltaNia.Tests
         {
             Directory.CreateDirectory(Dll + @"Bin\XML");
             File.WriteAllText(Dll + @"Bin\XML\Profiles.xml",
-                "<profiles><steel><profile name=\"HEA100\"><h>96</h></profile><profile name=\"HEA120\"><h>114</h></profile><IPE/></steel></profiles>");
+                "<profiles><steel><!-- HEA --><profile name=\"HEA100\"><h>96</h></profile><profile name=\"HEA120\"><h>114</h></profile><IPE/></steel></profiles>");
 
             Assert.Equal("96", formulas.GarteniaAddin_getXMLValue("Profiles", "steel.HEA100.h"));
             Assert.Equal("114", formulas.GarteniaAddin_getXMLValue("Profiles.xml", "Steel.hea120.H"));

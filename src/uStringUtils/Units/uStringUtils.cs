@@ -56,7 +56,8 @@ namespace uStringUtils.Units
             }
             else
             {
-                Result = aText.Replace("  ", " ");
+                Result = aText;
+                while (Result.Contains("  ")) Result = Result.Replace("  ", " ");
                 if (Result.Substring(0,1) == " ")
                 {
                     Result = Result.Substring(1);
@@ -80,11 +81,11 @@ namespace uStringUtils.Units
             else
             {
                 Result = aText;
-                if (Result.Substring(0,1) == @"\")
+                if (Result.Substring(0,1) == "\"")
                 {
                     Result = Result.Substring(1);
                 }
-                if (Result != "" && Result.Substring(Result.Length - 1) == @"\")
+                if (Result != "" && Result.Substring(Result.Length - 1) == "\"")
                 {
                     Result = Result.Substring(0, Result.Length - 1);
                 }
