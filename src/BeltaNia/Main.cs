@@ -400,8 +400,8 @@ namespace BeltaNia
 
                         }
                     }
-                    // Other files of a top-level folder are consumed here. A template stays and
-                    // becomes a button of the folder's menu below.
+                    // A top-level folder's files other than templates are consumed here. A
+                    // template stays and becomes a button of the folder's menu below.
                     if (isTopLevelFile && Path.GetExtension(fileSmall).ToLower() != ".xltm")
                     {
                         fileList[a] = "";
