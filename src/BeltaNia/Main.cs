@@ -440,7 +440,7 @@ namespace BeltaNia
                         {
                             // A file deeper under the current menu's folder opens a submenu. The
                             // submenu then consumes the rest of that folder tree by recursion.
-                            if (fileSmallPath.IndexOf(mainMenu.SuperTip.ToString()) > -1)
+                            if ((fileSmallPath + Path.DirectorySeparatorChar).IndexOf(mainMenu.SuperTip.ToString() + Path.DirectorySeparatorChar) > -1)
                             {
                                 subMenu = new AddinExpress.MSO.ADXRibbonMenu(this.components);
                                 mainMenu.Controls.Add(subMenu);

@@ -61,8 +61,8 @@ namespace BeltaNia.Tests
         public void EachTopLevelFolderGetsOneMenuAndEveryIdIsUnique()
         {
             var files = new[] { @"A\a.txt", @"B\b.txt" }
-                .Concat(Enumerable.Range(1, 8).Select(i => @"B\Sub\t" + i + ".xltm"))
-                .Concat(new[] { @"B\x.xltm", @"C\c.txt", "Loose.xltm" });
+                .Concat(Enumerable.Range(1, 7).Select(i => @"B\Sub\t" + i + ".xltm"))
+                .Concat(new[] { @"B\Sub2\y.xltm", @"B\x.xltm", @"C\c.txt", "Loose.xltm" });
             foreach (var file in files)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Dll + @"Sheets\" + file));
@@ -73,8 +73,8 @@ namespace BeltaNia.Tests
             var sheets = Find(TabOf(Connect(new Excel.Application())), "Sheets");
 
             Assert.Equal(new[] { "A", "B", "C" }, sheets.Controls.Select(c => c.Caption));
-            Assert.Equal(new[] { "Sub", "x" }, Find(sheets, "B").Controls.Select(c => c.Caption));
-            Assert.Equal(8, Find(Find(sheets, "B"), "Sub").Controls.Count);
+            Assert.Equal(new[] { "Sub", "Sub2", "x" }, Find(sheets, "B").Controls.Select(c => c.Caption).OrderBy(c => c, StringComparer.Ordinal));
+            Assert.Equal(7, Find(Find(sheets, "B"), "Sub").Controls.Count);
             var ids = sheets.Controls.SelectMany(m => new[] { m }.Concat(m.Controls).Concat(m.Controls.SelectMany(c => c.Controls))).Select(c => c.Id).ToList();
             Assert.Equal(ids.Count, ids.Distinct().Count());
         }
