@@ -6,7 +6,6 @@ using Microsoft.Office.Core;
 using Excel = Microsoft.Office.Interop.Excel;
 using VBIDE = Microsoft.Vbe.Interop;
 using Forms = Microsoft.Vbe.Interop.Forms;
-using MSForms = Microsoft.Vbe.Interop.Forms;
 using System.IO;
 using System.Reflection;
 using System.Windows.Forms;
@@ -27,9 +26,6 @@ public class uCalculation
 
     public static void exportSources(Excel.Application anApplication)
     {
-        // aVersion is the major version parsed from a string such as "14.0" → 14. A version string
-        // with no '.' makes Substring throw.
-        int aVersion = Convert.ToInt32(anApplication.Version.ToString().Substring(0, anApplication.Version.ToString().IndexOf(".")));
         anApplication.Run("GarteniaAddin.xltm!exportSources");
     }
 
@@ -37,7 +33,6 @@ public class uCalculation
     {
         try
         {
-            int aVersion = Convert.ToInt32(anApplication.Version.ToString().Substring(0, anApplication.Version.ToString().IndexOf('.')));
             anApplication.Run("GarteniaAddin.xltm!importSources");
 
             foreach (VBIDE.VBComponent c in anApplication.ActiveWorkbook.VBProject.VBComponents)
@@ -53,7 +48,6 @@ public class uCalculation
 
     public static void nameCell(Excel.Application anApplication)
     {
-        int aVersion = Convert.ToInt32(anApplication.Version.ToString().Substring(0, anApplication.Version.ToString().IndexOf('.')));
         anApplication.Run("GarteniaAddin.xltm!GarteniaAddin_AskNameAndReplaceFormulas(1=1)");
     }
 
@@ -91,8 +85,8 @@ public class uCalculation
                 float myWidth = myImage.Width * (23f / myImage.Height);
                 myImage.Dispose();
                 double aLeft1 = 0, aLeft2 = 0;
-                bool aDouble1 = double.TryParse(anExcelSheet.get_Range("header").Left.ToString(), out aLeft1);
-                bool aDouble2 = double.TryParse(anExcelSheet.get_Range("header").Width.ToString(), out aLeft2);
+                double.TryParse(anExcelSheet.get_Range("header").Left.ToString(), out aLeft1);
+                double.TryParse(anExcelSheet.get_Range("header").Width.ToString(), out aLeft2);
                 double myLeft = aLeft1 + aLeft2 - myWidth;
                 Excel.Shape aPicture = anExcelSheet.Shapes.AddPicture(pictureFilePath, MsoTriState.msoFalse, MsoTriState.msoTrue, (float)myLeft - 2, 3.5f, myWidth, 23);
                 aPicture.Name = "slogo";
@@ -139,14 +133,14 @@ public class uCalculation
         }
 
 
-        bool calulationPerformed = false;
+        bool calculationPerformed = false;
         //Import the module from Resources (where the sources are). Assume they are in the path where the .XLA is, plus resources
         //This module contains the code that performs the calculation.
         VBIDE.VBComponent mainModule = getVBProjectAndImportMainModule(aWorkbook, onlyRefresh);
         if (mainModule == null)
         {
             MessageBox.Show("Main module is missing. Please correct and proceed");
-            return calulationPerformed;
+            return calculationPerformed;
         }
 
         Excel.Worksheet anExcelSheet = (Excel.Worksheet)aWorkbook.Sheets[1];
@@ -163,13 +157,13 @@ public class uCalculation
         if (mySheetNameAndVersion == "")
         {
             MessageBox.Show("Helaas, dit it is een onbekende sheet.");
-            return calulationPerformed;
+            return calculationPerformed;
         }
         // The lease key joins the Excel version and the sheet key, so each Excel version holds its
         // own lease per sheet.
         if (!(uLicenses.getLease("Office " + anExcelSheet.Application.Version.ToString() + " " + mySheetNameAndVersion, false)))
         {
-            return calulationPerformed;
+            return calculationPerformed;
         }
 
         ufm_PleaseWait.Tfm_pleaseWait akdfm_PleaseWait = null;
@@ -218,8 +212,8 @@ public class uCalculation
                 {
                     // The import reads from a temp copy, not directly from the resources folder.
                     File.Copy(fileNameCodeModuleDestination, publishfileNameCodeModuleSource, true);
-                    VBIDE.VBComponent abc = aWorkbook.VBProject.VBComponents.Import(publishfileNameCodeModuleSource);//the code MUST be ok here
-                    fixCodeModule(abc.CodeModule);
+                    VBIDE.VBComponent sheetModule = aWorkbook.VBProject.VBComponents.Import(publishfileNameCodeModuleSource);//the code MUST be ok here
+                    fixCodeModule(sheetModule.CodeModule);
                     try
                     {
                         File.Delete(publishfileNameCodeModuleSource);
@@ -242,7 +236,7 @@ public class uCalculation
                     {
                         // The module is removed again after it runs, so the workbook does not keep
                         // it.
-                        aWorkbook.VBProject.VBComponents.Remove(abc);
+                        aWorkbook.VBProject.VBComponents.Remove(sheetModule);
                     }
                     catch
                     {
@@ -272,7 +266,7 @@ public class uCalculation
                       Missing.Value, Missing.Value, Missing.Value, Missing.Value,
                       Missing.Value, Missing.Value, Missing.Value);
             }
-            calulationPerformed = calculationOk;
+            calculationPerformed = calculationOk;
         }
         catch { }
         finally
@@ -280,7 +274,7 @@ public class uCalculation
             if (akdfm_PleaseWait != null) akdfm_PleaseWait.Dispose();
             anExcelSheet.Application.ScreenUpdating = true;
         }
-        return calulationPerformed;
+        return calculationPerformed;
 
     }
     /// <summary>
@@ -402,9 +396,9 @@ public class uCalculation
                 anExcelSheet.Application.CalculateFull();
                 anExcelSheet.Application.Run("GarteniaAddin_showCalculationForm");
             }
-            catch (Exception mmm)
+            catch (Exception ex)
             {
-                MessageBox.Show("Kan het userform helaas niet laten zien \n" + mmm.Message);
+                MessageBox.Show("Kan het userform helaas niet laten zien \n" + ex.Message);
             }
             try
             {
@@ -543,7 +537,6 @@ public class uCalculation
             }
             //Get the formulas
             string aFormulafileName = uGeneral.getGarteniaMainPath() + "Bin\\Resources\\" + sheetNameAndVersion(anExcelSheet) + ".fmf";
-            Excel.Range aFormulaRange = anExcelSheet.get_Range("A1", Missing.Value).SpecialCells(XlCellType.xlCellTypeLastCell, Missing.Value);
             // An existing .fmf is never rewritten here. A caller that wants a fresh file has to
             // delete it first, as refreshFromOriginal does.
             if (File.Exists(aFormulafileName))
@@ -607,7 +600,7 @@ public class uCalculation
                     }
                     catch
                     {
-                        MessageBox.Show(System.Convert.ToString("Error in cell " + aCell.get_Address(false, false, XlReferenceStyle.xlA1, Missing.Value, Missing.Value)));
+                        MessageBox.Show("Error in cell " + aCell.get_Address(false, false, XlReferenceStyle.xlA1, Missing.Value, Missing.Value));
                     }
                 }
 
@@ -798,22 +791,22 @@ public class uCalculation
                     }
                     try
                     {
-                        ((Excel.Worksheet)newWorkbook.Sheets["N.A."]).Visible = XlSheetVisibility.xlSheetHidden; ;
+                        ((Excel.Worksheet)newWorkbook.Sheets["N.A."]).Visible = XlSheetVisibility.xlSheetHidden;
                     }
                     catch { }
                     try
                     {
-                        ((Excel.Worksheet)newWorkbook.Sheets["Language"]).Visible = XlSheetVisibility.xlSheetHidden; ;
+                        ((Excel.Worksheet)newWorkbook.Sheets["Language"]).Visible = XlSheetVisibility.xlSheetHidden;
                     }
                     catch { }
                     try
                     {
-                        ((Excel.Worksheet)newWorkbook.Sheets["Validation"]).Visible = XlSheetVisibility.xlSheetHidden; ;
+                        ((Excel.Worksheet)newWorkbook.Sheets["Validation"]).Visible = XlSheetVisibility.xlSheetHidden;
                     }
                     catch { }
                     try
                     {
-                        ((Excel.Worksheet)newWorkbook.Sheets["Combinations"]).Visible = XlSheetVisibility.xlSheetHidden; ;
+                        ((Excel.Worksheet)newWorkbook.Sheets["Combinations"]).Visible = XlSheetVisibility.xlSheetHidden;
                     }
                     catch { }
 
@@ -871,7 +864,7 @@ public class uCalculation
                                 {
                                     try
                                     {
-                                        ((Excel.Worksheet)aValidationSheet).get_Range("B" + rowNr.ToString(), Missing.Value).Value2 = anApplication.get_Range(aTekst, aTekst).Value2;
+                                        aValidationSheet.get_Range("B" + rowNr.ToString(), Missing.Value).Value2 = anApplication.get_Range(aTekst, aTekst).Value2;
                                     }
                                     catch
                                     {
@@ -879,7 +872,7 @@ public class uCalculation
                                     }
                                 }
                                 rowNr++;
-                                aTekst = Convert.ToString(((Excel.Worksheet)aValidationSheet).get_Range("A" + rowNr.ToString(), Missing.Value).get_Value());
+                                aTekst = Convert.ToString(aValidationSheet.get_Range("A" + rowNr.ToString(), Missing.Value).get_Value());
                             }
                         }
 
