@@ -304,14 +304,11 @@ namespace BeltaNia
                 ADXRibbonGroupDevelopment.Visible = load;
                 if (load)
                 {
-                    temp = uCalculation.sheetNameAndVersion(ExcelApp.ActiveSheet);
-                    temp=temp.Replace(' ','_');
-                    temp=temp.Replace('.','_');
                     // Import and Export are enabled only when an "origineel" .xltm exists for this
                     // sheet's name and version.
-                    bool filefount=System.IO.File.Exists(uGeneral.getGarteniaDevPath() + @"Originals\origineel " + uCalculation.sheetNameAndVersion(ExcelApp.ActiveSheet) + ".xltm");
-                    adxRB_Import.Enabled = filefount;
-                    adxRB_Export.Enabled = filefount;
+                    bool fileFound=System.IO.File.Exists(uGeneral.getGarteniaDevPath() + @"Originals\origineel " + uCalculation.sheetNameAndVersion(ExcelApp.ActiveSheet) + ".xltm");
+                    adxRB_Import.Enabled = fileFound;
+                    adxRB_Export.Enabled = fileFound;
                 }
                 adxRB_Input.Enabled = true;
             }
@@ -338,7 +335,7 @@ namespace BeltaNia
             AddinExpress.MSO.ADXRibbonButton subButton;
             string folder=(uGeneral.getGarteniaMainPath() + @"Sheets\").ToLower();
             
-            string bestandNaam = "";
+            string folderName = "";
             // Sorting keeps the files of one folder next to each other. The loop depends on this:
             // a folder's menu is created at its first file, and the files after it attach to that
             // menu.
@@ -352,7 +349,7 @@ namespace BeltaNia
                 {
                     String fileSmall = Path.GetFileName(fileName);
                     String fileSmallPath = Path.GetDirectoryName(fileName);
-                    bestandNaam = Path.GetFileName(fileSmallPath);
+                    folderName = Path.GetFileName(fileSmallPath);
                     
                     
                     // This is true only for a file whose folder sits directly under Sheets. For
@@ -375,7 +372,7 @@ namespace BeltaNia
                         // The list index makes the Id unique, because each index can open at most
                         // one top-level menu.
                         mainMenu.Id = "main" + a.ToString();
-                        mainMenu.Caption = bestandNaam;
+                        mainMenu.Caption = folderName;
                         // SuperTip holds the folder path. Later files are matched against it to
                         // decide whether they belong in this menu or in a submenu.
                         mainMenu.SuperTip = fileSmallPath;
@@ -414,7 +411,7 @@ namespace BeltaNia
                     // skipped.
                     if (fileList[a] != "" && mainMenu != null)
                     {
-                        if (fileSmallPath == mainMenu.SuperTip.ToString())
+                        if (fileSmallPath == mainMenu.SuperTip)
                         {
                             
                             
@@ -440,13 +437,13 @@ namespace BeltaNia
                         {
                             // A file deeper under the current menu's folder opens a submenu. The
                             // submenu then consumes the rest of that folder tree by recursion.
-                            if ((fileSmallPath + Path.DirectorySeparatorChar).IndexOf(mainMenu.SuperTip.ToString() + Path.DirectorySeparatorChar) > -1)
+                            if ((fileSmallPath + Path.DirectorySeparatorChar).IndexOf(mainMenu.SuperTip + Path.DirectorySeparatorChar) > -1)
                             {
                                 subMenu = new AddinExpress.MSO.ADXRibbonMenu(this.components);
                                 mainMenu.Controls.Add(subMenu);
                                 subMenu.Id = mainMenu.Id + "sub" + mainMenu.Controls.Count.ToString();
                                 subMenu.Dynamic = true;
-                                subMenu.Caption = bestandNaam;
+                                subMenu.Caption = folderName;
                                 subMenu.SuperTip = fileSmallPath;
                                 addMenusRecursivelyOffice2007(subMenu, ref fileList);
                                 // A folder that yielded no templates leaves no empty submenu
