@@ -20,7 +20,7 @@ namespace BeltaNia
         public static string updateCheckerPrevFile = updatePath + updateCheckerPrevName;
         static string downloadedSourcesFileName = @"sources.zip";
         static string downloadedSourcesFile = updatePath + downloadedSourcesFileName;
-        static ufmUpdated up = null;
+        static ufmUpdated updatedForm = null;
 
         public static DateTime updatedOn(string filename)
         {
@@ -42,7 +42,7 @@ namespace BeltaNia
             }
             else
             {
-                up = new ufmUpdated();
+                updatedForm = new ufmUpdated();
 
                 WebClient wc = new WebClient();
                 wc.Proxy = WebRequest.GetSystemWebProxy();
@@ -99,12 +99,12 @@ namespace BeltaNia
             if (e.Error == null && File.Exists(downloadedSourcesFile))
             {
                 String ZipToUnpack = downloadedSourcesFile;
-                String x = "Extracted sources";
+                String extractedFolder = "Extracted sources";
                 try
                 {
-                    if (Directory.Exists(updatePath + x))
+                    if (Directory.Exists(updatePath + extractedFolder))
                     {
-                        Directory.Delete(updatePath + x, true);
+                        Directory.Delete(updatePath + extractedFolder, true);
                     }
 
                     // extract new files
@@ -112,43 +112,43 @@ namespace BeltaNia
                     {
                         foreach (ZipEntry e1 in zip1)
                         {
-                            e1.Extract(updatePath + x, ExtractExistingFileAction.OverwriteSilently);
+                            e1.Extract(updatePath + extractedFolder, ExtractExistingFileAction.OverwriteSilently);
                         }
                     }
 
 
 
-                    if (Directory.Exists(uGeneral.getdllpath() + "Bin") && Directory.Exists(updatePath + x + @"\Bin"))
+                    if (Directory.Exists(uGeneral.getdllpath() + "Bin") && Directory.Exists(updatePath + extractedFolder + @"\Bin"))
                     {
                         Directory.Delete(uGeneral.getdllpath() + "Bin", true);
                     }
 
-                    if (Directory.Exists(uGeneral.getdllpath() + "Sheets") && Directory.Exists(updatePath + x + @"\Sheets"))
+                    if (Directory.Exists(uGeneral.getdllpath() + "Sheets") && Directory.Exists(updatePath + extractedFolder + @"\Sheets"))
                     {
                         Directory.Delete(uGeneral.getdllpath() + "Sheets", true);
                     }
                     
                     // move new files to Bin and Sheets folder
-                    if (Directory.Exists(updatePath + x + @"\Bin"))
+                    if (Directory.Exists(updatePath + extractedFolder + @"\Bin"))
                     {
-                        Directory.Move(updatePath + x + @"\Bin", uGeneral.getdllpath() + "Bin");
+                        Directory.Move(updatePath + extractedFolder + @"\Bin", uGeneral.getdllpath() + "Bin");
                     }
-                    if (Directory.Exists(updatePath + x + @"\Sheets"))
+                    if (Directory.Exists(updatePath + extractedFolder + @"\Sheets"))
                     {
-                        Directory.Move(updatePath + x + @"\Sheets", uGeneral.getdllpath() + "Sheets");
+                        Directory.Move(updatePath + extractedFolder + @"\Sheets", uGeneral.getdllpath() + "Sheets");
                     }
 
                     File.Delete(updateCheckerPrevFile);
                     File.Move(updateCheckerFile, updateCheckerPrevFile);
 
 
-                    up.DisplayHtml(File.ReadAllText(updateCheckerPrevFile));
-                    up.ShowDialog();
+                    updatedForm.DisplayHtml(File.ReadAllText(updateCheckerPrevFile));
+                    updatedForm.ShowDialog();
                 }
                 catch (Exception Ex)
                 {
-                    up.DisplayHtml(@"De Dakosheets update is helaas mislukt. Start Excel opnieuw op om dit nogmaals te proberen.<br><img src=""http://www.google.com/images/errors/robot.png"" height=""70%""/><br><hr>" + Ex.Message);
-                    up.ShowDialog();
+                    updatedForm.DisplayHtml(@"De Dakosheets update is helaas mislukt. Start Excel opnieuw op om dit nogmaals te proberen.<br><img src=""http://www.google.com/images/errors/robot.png"" height=""70%""/><br><hr>" + Ex.Message);
+                    updatedForm.ShowDialog();
                 }
             }
 
