@@ -39,7 +39,7 @@ public class uGeneral
 		int vCounter = 0;
         while (vCounter < vFaultChars.Length)
 		{
-			vChar            = (char)vFaultChars[vCounter];
+			vChar            = vFaultChars[vCounter];
 			aFilename           = aFilename.Replace(vChar, '_');
             vCounter++;
 		}

@@ -10,8 +10,7 @@ namespace uStringUtils.Units
 
         public static int suPosSubstr(string subString, string S)
         {
-            int suPosSubstrRet = S.ToLower().IndexOf(subString.ToLower());
-            return suPosSubstrRet;
+            return S.ToLower().IndexOf(subString.ToLower());
         }
 
         public static string suSameLeftText(string text1, string text2)
@@ -33,16 +32,13 @@ namespace uStringUtils.Units
 
         public static string upperCaseFirstLetter(string aText)
         {
-            string Result;
             if (aText == "")
             {
-                Result = "";
-                return Result;
+                return "";
             }
             else
             {
-                Result = (aText.Substring(0,1).ToUpper() + aText.Substring(1));
-                return Result;
+                return aText.Substring(0,1).ToUpper() + aText.Substring(1);
             }
         }
 
@@ -51,8 +47,7 @@ namespace uStringUtils.Units
             string Result;
             if (aText == "")
             {
-                Result = "";
-                return Result;
+                return "";
             }
             else
             {
@@ -75,8 +70,7 @@ namespace uStringUtils.Units
             string Result;
             if (aText == "")
             {
-                Result = "";
-                return Result;
+                return "";
             }
             else
             {
