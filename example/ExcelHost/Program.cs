@@ -29,7 +29,7 @@ namespace ExcelHost
             Controls.Add(menu);
             MainMenuStrip = menu;
             Load += (s, e) => Connect();
-            Shown += (s, e) => { foreach (var arg in args) Handle(arg); };
+            Shown += (s, e) => { foreach (var arg in args) HandleArgument(arg); };
         }
 
         void Connect()
@@ -43,14 +43,14 @@ namespace ExcelHost
             Redraw();
         }
 
-        void Handle(string arg)
+        void HandleArgument(string arg)
         {
             if (File.Exists(arg)) excel.Workbooks.Open(arg);
-            else Click(arg.Split('/'));
+            else ClickRibbonPath(arg.Split('/'));
             ShowCells();
         }
 
-        void Click(string[] path)
+        void ClickRibbonPath(string[] path)
         {
             ADXRibbonControl control = tab;
             foreach (var caption in path)
