@@ -338,7 +338,8 @@ namespace BeltaNia
             string folderName = "";
             // Sorting keeps the files of one folder next to each other. The loop depends on this:
             // a folder's menu is created at its first file, and the files after it attach to that
-            // menu.
+            // menu. Its subfolders' files that sort before that file are met again by the restart
+            // below.
             fileList.Sort();
             for (int a = 0; a < fileList.Count; a++)
             {
@@ -396,6 +397,10 @@ namespace BeltaNia
 
 
                         }
+                        // The scan starts over with this menu, so the files skipped before it
+                        // was created attach to it. This file then finds the menu above.
+                        a = -1;
+                        continue;
                     }
                     // A top-level folder's files other than templates are consumed here. A
                     // template stays and becomes a button of the folder's menu below.
@@ -408,7 +413,7 @@ namespace BeltaNia
 
 
                     // A null mainMenu means no top-level folder has been seen yet, so the file is
-                    // skipped.
+                    // skipped until the restart after its folder's menu is created.
                     if (fileList[a] != "" && mainMenu != null)
                     {
                         if (fileSmallPath == mainMenu.SuperTip)

@@ -80,6 +80,24 @@ namespace BeltaNia.Tests
         }
 
         [Fact]
+        public void SubfolderThatSortsBeforeItsFoldersFirstFileGetsItsSubmenu()
+        {
+            SaveImage(Dll + @"Sheets\Columns\Glyph.png", 16, 16);
+            Directory.CreateDirectory(Dll + @"Sheets\Columns\Concrete");
+            File.WriteAllText(Dll + @"Sheets\Columns\Concrete\Pillar.xltm", "");
+            NoUpdateToday();
+
+            var columns = Find(Find(TabOf(Connect(new Excel.Application())), "Sheets"), "Columns");
+
+            var concrete = Assert.Single(columns.Controls);
+            Assert.Equal("Concrete", concrete.Caption);
+            var pillar = Assert.IsType<ADXRibbonButton>(Assert.Single(concrete.Controls));
+            Assert.Equal("Pillar", pillar.Caption);
+            Assert.EndsWith("Columns/Concrete/Pillar.xltm", pillar.SuperTip.Replace('\\', '/'));
+            Assert.True(File.Exists(pillar.SuperTip));
+        }
+
+        [Fact]
         public void TemplateButtonOpensTheTemplateAndStopsAtTheLicence()
         {
             MakeTemplate(Dll + @"Sheets\Beams\Steel\Beam.xltm", "Beam", "1.0");
